@@ -426,8 +426,8 @@ namespace FractalFernEffect
         private void PreRender(Surface dst, Surface src)
         {
             RenderArgs dest = new RenderArgs(dst);
-            // Only the selection's bounding box sets the scale, and only its width and height
-            // enter the mapping, not its offset.
+            // Only the selection's bounding box sets the mapping: its width and height give the
+            // scale, and its left and top the offset.
             Rectangle rect = this.EnvironmentParameters.GetSelection(src.Bounds).GetBoundsInt();
 
             // The copy comes first so the fern is drawn over the original picture rather than
@@ -458,16 +458,16 @@ namespace FractalFernEffect
             double X, Y;
             double x, y, xnew, ynew;
 
-            // For a width of 800, k1 = 100 and z1 = 400, so x = -4, 0 and 4 land at X = 0, 400 and
-            // 800.
+            // For a width of 800 and a left of 100, k1 = 100 and z1 = 500, so x = -4, 0 and 4 land
+            // at X = 100, 500 and 900.
             double k1 = xmax / (xmax1 - xmin);
-            double z1 = -xmin * k1;
+            double z1 = rect.Left - xmin * k1;
 
             // k2 is negative to flip y, because image rows grow downward. With AHeight 40 and a
-            // height of 550, ymax1 = 11, k2 = -50 and z2 = 550, so y = 0 lands on the bottom row
-            // and y = 11 on the top.
+            // height of 550 at a top of 0, ymax1 = 11, k2 = -50 and z2 = 550, so y = 0 lands on the
+            // bottom row and y = 11 on the top.
             double k2 = ymax / (ymin - ymax1);
-            double z2 = -ymax1 * k2;
+            double z2 = rect.Top - ymax1 * k2;
 
             // Each array is one affine map. Elements [0] to [3] form the matrix, [4] and [5] the
             // offset, and [6] the chance that the map fires in a cycle, giving x' = [0]x + [1]y +
@@ -481,8 +481,8 @@ namespace FractalFernEffect
 
             k = ALength;
 
-            double R1 = ASwitch ? ARight : ALeft / 2;
-            double R2 = ASwitch ? ALeft : ARight / 2;
+            double R1 = (ASwitch ? ARight : ALeft) / 2;
+            double R2 = (ASwitch ? ALeft : ARight) / 2;
 
             // Map a sends every point to x = 0 and shrinks y, which draws the stem. ALength adds
             // to its y factor and a tenth of itself to its chance; with the default k = 0, y' =
