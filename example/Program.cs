@@ -104,9 +104,16 @@ namespace FractalFernHost
                 string name = setting.Substring(0, setting.IndexOf('='));
                 string text = setting.Substring(name.Length + 1);
                 Property property = props[name];
-                property.Value = property is BooleanProperty ? bool.Parse(text)
-                    : property is Int32Property ? int.Parse(text, CultureInfo.InvariantCulture)
-                    : (object)double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+                try
+                {
+                    property.Value = property is BooleanProperty ? bool.Parse(text)
+                        : property is Int32Property ? int.Parse(text, CultureInfo.InvariantCulture)
+                        : (object)double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    throw new FormatException(setting + ": " + e.Message);
+                }
             }
 
             string select, palette;
@@ -127,7 +134,8 @@ namespace FractalFernHost
             effect.EnvironmentParameters = new EffectEnvironmentParameters(selection);
             effect.Services = services;
 
-            using (Bitmap image = new Bitmap(inPath))
+            using (FileStream file = File.OpenRead(inPath))
+            using (Bitmap image = new Bitmap(file))
             using (Surface src = new Surface(image.Width, image.Height))
             using (Surface dst = new Surface(image.Width, image.Height))
             using (RenderArgs srcArgs = new RenderArgs(src))

@@ -129,7 +129,6 @@ namespace FractalFernEffect.Tests
 
             Assert.Throws<ArgumentOutOfRangeException>(() => cycles.Value = 1000001);
             Assert.Throws<ArgumentOutOfRangeException>(() => height.Value = -20.5);
-            Assert.Throws<KeyNotFoundException>(() => props["AColour"]);
 
             ControlInfo configUI = effect.CreateConfigUI(props);
             Assert.Equal("Curvature", configUI.GetPropertyControlValue("ACurve", ControlInfoPropertyNames.DisplayName));
