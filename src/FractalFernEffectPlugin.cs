@@ -370,6 +370,7 @@ namespace FractalFernEffect
                     try { gr.DrawRectangle(p, (float)dx, (float)dy + 2, (float)dw, (float)dh); } catch { }
                 else
                     try { gr.DrawEllipse(p, (float)dx, (float)dy + 2, (float)dw, (float)dh); } catch { }
+                p.Dispose();
             }
 
             if (ASurface > 0)
@@ -382,14 +383,14 @@ namespace FractalFernEffect
                     if (mode)
                     {
                         // The alpha from transpInt replaces the palette entry's own alpha.
-                        cStemInt = (ColorBgra)Color.FromArgb(transpInt, CurrentColors[palcolor++]);
-                        bStemInt.Color = cStemInt;
+                        cLeafInt = (ColorBgra)Color.FromArgb(transpInt, CurrentColors[palcolor++]);
+                        bLeafInt.Color = cLeafInt;
                         if (palcolor > nbcol - 1) palcolor = 0;
                     }
                     else
                     {
-                        cLeafInt = (ColorBgra)Color.FromArgb(transpInt, CurrentColors[palcolor++]);
-                        bLeafInt.Color = cLeafInt;
+                        cStemInt = (ColorBgra)Color.FromArgb(transpInt, CurrentColors[palcolor++]);
+                        bStemInt.Color = cStemInt;
                         if (palcolor > nbcol - 1) palcolor = 0;
                     }
                 }
@@ -406,12 +407,12 @@ namespace FractalFernEffect
                 {
                     if (mode)
                     {
-                        pStemExt.Color = Color.FromArgb(transpExt, CurrentColors[palcolor++]);
+                        pLeafExt.Color = Color.FromArgb(transpExt, CurrentColors[palcolor++]);
                         if (palcolor > nbcol - 1) palcolor = 0;
                     }
                     else
                     {
-                        pLeafExt.Color = Color.FromArgb(transpExt, CurrentColors[palcolor++]);
+                        pStemExt.Color = Color.FromArgb(transpExt, CurrentColors[palcolor++]);
                         if (palcolor > nbcol - 1) palcolor = 0;
                     }
                 }
@@ -594,7 +595,7 @@ namespace FractalFernEffect
             for (int i = 0; i < ACycles; i++)
             {
                 // Checked on every cycle, since ACycles can reach 1,000,000 and take a long time.
-                if (IsCancelRequested) return;
+                if (IsCancelRequested) break;
 
                 // Map a draws with stem colours (mode false), while b, c and d draw with leaf
                 // colours.
@@ -647,6 +648,12 @@ namespace FractalFernEffect
                     y = ynew;
                 }
             }
+
+            dest.Dispose();
+            pLeafExt.Dispose();
+            pStemExt.Dispose();
+            bLeafInt.Dispose();
+            bStemInt.Dispose();
         }
 
         private void Render(Surface dst, Surface src, Rectangle rect)

@@ -190,6 +190,15 @@ namespace FractalFernEffect.Tests
             List<int> drawn = Changed(fern).Select(p => ((Color)fern[p.X, p.Y]).ToArgb()).ToList();
             Assert.Contains(Color.Red.ToArgb(), drawn);
             Assert.Contains(Color.Blue.ToArgb(), drawn);
+
+            // With ALength -1 the stem map never fires, so every dot is a leaf and its fill and
+            // outline must take palette colours rather than the default greens.
+            Surface leaves = Render(props =>
+            {
+                props["APalette"].Value = true;
+                props["ALength"].Value = -1.0;
+            }, palette: new ColorBgra[] { Color.Red, Color.Blue });
+            Assert.DoesNotContain(Changed(leaves), p => leaves[p.X, p.Y].G > leaves[p.X, p.Y].R && leaves[p.X, p.Y].G > leaves[p.X, p.Y].B);
         }
 
         [Fact]
