@@ -574,14 +574,14 @@ namespace FractalFernEffect
 
             // The alpha from the transparency settings replaces the opaque 255 set above.
             cLeafExt.A = transpExt;
-            pLeafExt = new Pen((Color)cLeafExt);
+            pLeafExt = new Pen(cLeafExt);
             cStemExt.A = transpExt;
-            pStemExt = new Pen((Color)cStemExt);
+            pStemExt = new Pen(cStemExt);
 
             cLeafInt.A = transpInt;
-            bLeafInt = new SolidBrush((Color)cLeafInt);
+            bLeafInt = new SolidBrush(cLeafInt);
             cStemInt.A = transpInt;
-            bStemInt = new SolidBrush((Color)cStemInt);
+            bStemInt = new SolidBrush(cStemInt);
 
             // The point starts at the origin, and each cycle continues from wherever the last
             // applied map left it.
